@@ -51,7 +51,6 @@ namespace wmiwrapper
                     if (behavior is ServiceBehaviorAttribute)
                     {
                         ((ServiceBehaviorAttribute)behavior).AddressFilterMode = AddressFilterMode.Any;
-                        ((ServiceBehaviorAttribute)behavior).EnsureOrderedDispatch = false;
                     }
                 }
 
@@ -66,7 +65,7 @@ namespace wmiwrapper
 
                 // The REST endpoint sits at the base address itself, so routes come from the
                 // IService web attributes relative to port 3333.
-                serviceHost.AddServiceEndpoint(typeof(IService), new WebHttpBinding(), baseAddress).Behaviors.Add(new WebHttpBehavior());
+                serviceHost.AddServiceEndpoint(typeof(IService), new WebHttpBinding(), baseAddress).Behaviors.Add(new TaskWebHttpBehavior());
 
                 // The metadata behavior must be in the description before Open; the mex endpoint
                 // below relies on it.
