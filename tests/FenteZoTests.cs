@@ -56,7 +56,7 @@ public class FenteZoTests
         {
             Assert.True(Wait.For(() => Events.Contains("OnConnect")));
             // The subscription follows OnConnect: publish until a message comes through.
-            do Publish("\nOperationProgressMessage"); while (!Wait.For(() => Events.Contains("OnInstallation"), 1));
+            Assert.True(Wait.For(() => { Publish("\nOperationProgressMessage"); return Wait.For(() => Events.Contains("OnInstallation"), 1); }, 20));
             lock (_events) _events.Clear();
             Publish("\nstep: VERSION INSTALLATION STARTED", "\nInstallMFMessage", "\nMANUAL FIX INSTALLATION STARTING IN 60 SEC",
                 "\nnothing to tell", "content-length:30\n\nVERSION INSTALLATION COMPLETED",
@@ -65,7 +65,7 @@ public class FenteZoTests
             Assert.True(Wait.For(() => Events.Contains("OnActivateFinished")), string.Join(",", Events));
             Assert.Equal(new[] { "OnInstallation", "OnInstallation", "OnInstallation", "OnFinishInstallation", "OnFinishInstallation", "OnActivateStarted", "OnActivateFinished" }, Events);
             handler.Dispose();
-            Assert.True(listener.Wait(10000));
+            Assert.True(Wait.For(() => listener.IsCompleted));
             Assert.DoesNotContain("OnDisconnect", Events);
         }
     }
@@ -80,13 +80,13 @@ public class FenteZoTests
             {
                 Assert.True(Wait.For(() => Events.Contains("OnConnect")));
                 Broker("stop");
-                Assert.True(listener.Wait(10000));
+                Assert.True(Wait.For(() => listener.IsCompleted));
                 Assert.Equal(new[] { "OnConnect", "OnDisconnect" }, Events);
             }
             lock (_events) _events.Clear();
             using (Listen(out var listener))
             {
-                Assert.True(listener.Wait(10000));
+                Assert.True(Wait.For(() => listener.IsCompleted));
                 Assert.Equal(new[] { "OnDisconnect" }, Events);
             }
         }
