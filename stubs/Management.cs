@@ -20,7 +20,6 @@ namespace System.Management
 
     public class ManagementScope
     {
-        private readonly string _host;
         private readonly ConnectionOptions _options;
 
         public ManagementScope(string path) : this(path, null)
@@ -29,11 +28,11 @@ namespace System.Management
 
         public ManagementScope(string path, ConnectionOptions options)
         {
-            _host = Regex.Match(path, @"^\\\\([^\\]*)\\root\\cimv2$", RegexOptions.IgnoreCase).Groups[1].Value;
+            Host = Regex.Match(path, @"^\\\\([^\\]*)\\root\\cimv2$", RegexOptions.IgnoreCase).Groups[1].Value;
             _options = options;
         }
 
-        internal string Host => _host;
+        internal string Host { get; }
 
         public void Connect()
         {
@@ -45,9 +44,9 @@ namespace System.Management
         {
             var file = Environment.GetEnvironmentVariable("WMI_MACHINES");
             var lines = file == null ? new string[0] : File.ReadAllLines(file);
-            var host = lines.Select(l => l.Split('|')).Where(f => f.Length >= 4 && string.Equals(f[0], _host, StringComparison.OrdinalIgnoreCase)).ToList();
+            var host = lines.Select(l => l.Split('|')).Where(f => f.Length >= 4 && string.Equals(f[0], Host, StringComparison.OrdinalIgnoreCase)).ToList();
             if (host.Count == 0)
-                throw new COMException("The RPC server is unavailable. (" + _host + ")");
+                throw new COMException("The RPC server is unavailable. (" + Host + ")");
             if (_options != null && !host.Any(f => f[1] == _options.Username && f[2] == _options.Password))
                 throw new UnauthorizedAccessException("Access is denied.");
             return host.Select(f => new ManagementObject(f[3], f.Skip(4).Select(p => p.Split(new[] { '=' }, 2)).ToDictionary(p => p[0], p => p.Length > 1 ? p[1] : null, StringComparer.OrdinalIgnoreCase))).ToList();
