@@ -5,6 +5,7 @@
 // Win32_Process.Create starts nothing: it writes the host and the command line to the console.
 using System.Collections;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -96,7 +97,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : Component
     {
         private static readonly Regex Wql = new Regex(@"^\s*select\s+.+?\s+from\s+(\w+)(?:\s+where\s+(\w+)\s*=\s*'((?:[^'\\]|\\.)*)')?\s*$", RegexOptions.IgnoreCase);
         private readonly ManagementScope _scope;
@@ -135,7 +136,7 @@ namespace System.Management
     {
     }
 
-    public class ManagementClass
+    public class ManagementClass : Component
     {
         private readonly ManagementScope _scope;
         private readonly ManagementPath _path;

@@ -63,14 +63,13 @@ namespace FenteZo
             });
         }
 
-        /// <summary>
-        /// Unlike the other handlers this does not check _iconManager for null, so a connect after
-        /// shutdown throws on the listener thread.
-        /// </summary>
         private static void MessageHandler_OnConnect(object sender, EventArgs e)
         {
-            _iconManager.ShowBalloon("DIS Agent", "DIS agent is up", ToolTipIcon.Info, 1000);
-            _iconManager.SetIcon(Resources.dorlebex);
+            if (_iconManager != null)
+            {
+                _iconManager.ShowBalloon("DIS Agent", "DIS agent is up", ToolTipIcon.Info, 1000);
+                _iconManager.SetIcon(Resources.dorlebex);
+            }
             _alreadySentDisconnect = false;
         }
 

@@ -57,7 +57,7 @@ namespace wmiwrapper
                 // Enable metadata publishing.
                 var smb = new ServiceMetadataBehavior();
                 smb.HttpGetEnabled = true;
-                smb.HttpsGetEnabled = true;
+                smb.HttpsGetEnabled = false;
 
                 // set default transport binding
                 WSHttpBinding wSHttpBinding = new WSHttpBinding();

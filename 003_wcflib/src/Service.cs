@@ -96,8 +96,8 @@ namespace wcflib
                 ManagementScope scope = new ManagementScope(@remote, options);
                 ObjectQuery query = new ObjectQuery("select FreeSpace,Size,Name from Win32_LogicalDisk where DeviceID='C:'");
 
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query);
-                ManagementObjectCollection results = searcher.Get();
+                using ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query);
+                using ManagementObjectCollection results = searcher.Get();
                 Double res = 0.0;
                 Double res2 = 0.0;
                 foreach (ManagementObject mo in results)
@@ -163,7 +163,7 @@ namespace wcflib
             ManagementScope scope = new ManagementScope(string.Format(@"\\{0}\root\cimv2", args[0]), options);
             scope.Connect();
             
-            ManagementClass classInstance = new ManagementClass(scope, new ManagementPath("Win32_Process"), new ObjectGetOptions());
+            using ManagementClass classInstance = new ManagementClass(scope, new ManagementPath("Win32_Process"), new ObjectGetOptions());
 
             var ret = classInstance.InvokeMethod("Create", processToRun);
 
