@@ -223,7 +223,7 @@ namespace wcflib
                 options.Password = password;
                 ManagementScope scope = new ManagementScope(@remote, options);
                 ObjectQuery query = new ObjectQuery("select * from Win32_OperatingSystem");
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query);
+                using ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query);
 
                 using (ManagementObjectCollection results = searcher.Get())
                 {
