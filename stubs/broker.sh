@@ -4,7 +4,12 @@
 set -e
 base=${ACTIVEMQ_BASE:-/tmp/fentezo-broker}
 if [ "$1" = stop ]; then
-  [ -f "$base/pid" ] && kill "$(cat "$base/pid")" 2>/dev/null && rm -f "$base/pid"
+  [ -f "$base/pid" ] || exit 0
+  pid=$(cat "$base/pid")
+  kill "$pid" 2>/dev/null || true
+  # Wait until the broker has ended and released its ports, so a start right after binds them.
+  while kill -0 "$pid" 2>/dev/null; do sleep 0.2; done
+  rm -f "$base/pid"
   exit 0
 fi
 mkdir -p "$base"
