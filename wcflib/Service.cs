@@ -109,7 +109,7 @@ namespace wcflib
                     res2 += Convert.ToDouble(sz2);
                 }
 
-                a<string, string> diskSpace = new a<string, string>(res2.ToString(), res.ToString());
+                var diskSpace = new { Size = res2.ToString(), FreeSpace = res.ToString() };
                 JavaScriptSerializer ser = new JavaScriptSerializer();
                 return ser.Serialize(diskSpace);
             }
