@@ -93,23 +93,21 @@ namespace wcflib
 
                 options.Username = user;
                 options.Password = password;
-                ManagementScope scope = new ManagementScope(@remote, options);
+                ManagementScope scope = new ManagementScope(remote, options);
                 ObjectQuery query = new ObjectQuery("select FreeSpace,Size,Name from Win32_LogicalDisk where DeviceID='C:'");
 
                 using ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query);
                 using ManagementObjectCollection results = searcher.Get();
-                Double res = 0.0;
-                Double res2 = 0.0;
+                Double freeSpace = 0.0;
+                Double size = 0.0;
                 foreach (ManagementObject mo in results)
                 {
-                    String sz = mo["FreeSpace"] == null ? "0" : mo["FreeSpace"].ToString();
-                    res += Convert.ToDouble( sz);
+                    freeSpace += Convert.ToDouble(mo["FreeSpace"] == null ? "0" : mo["FreeSpace"].ToString());
 
-                    String sz2 = mo["Size"] == null ? "0" : mo["Size"].ToString();
-                    res2 += Convert.ToDouble(sz2);
+                    size += Convert.ToDouble(mo["Size"] == null ? "0" : mo["Size"].ToString());
                 }
 
-                var diskSpace = new { Size = res2.ToString(), FreeSpace = res.ToString() };
+                var diskSpace = new { Size = size.ToString(), FreeSpace = freeSpace.ToString() };
                 JavaScriptSerializer ser = new JavaScriptSerializer();
                 return ser.Serialize(diskSpace);
             }
@@ -221,7 +219,7 @@ namespace wcflib
                 remote += @"\root\cimv2";
                 options.Username = user;
                 options.Password = password;
-                ManagementScope scope = new ManagementScope(@remote, options);
+                ManagementScope scope = new ManagementScope(remote, options);
                 ObjectQuery query = new ObjectQuery("select * from Win32_OperatingSystem");
                 using ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query);
 
@@ -230,8 +228,7 @@ namespace wcflib
                     Double res = 0.0;
                     foreach (ManagementObject mo in results)
                     {
-                        String sz = mo[field].ToString();
-                        return sz;
+                        return mo[field].ToString();
                     }
                     Logger.Info(res.ToString());
                     return res.ToString();
